@@ -1,0 +1,33 @@
+using System.Windows.Forms;
+
+namespace SOLNOBEX.Overlay.Host;
+
+/// <summary>
+/// Turns WM_HOTKEY (0x0312) messages on this thread into AppController hotkey ids, and polls the
+/// backup hotkey every 50 ms.
+/// </summary>
+internal sealed class HotkeyMessageFilter : IMessageFilter
+{
+    private readonly AppController _app;
+    private readonly System.Windows.Forms.Timer _poll;
+
+    public HotkeyMessageFilter(AppController app)
+    {
+        _app = app;
+        _poll = new System.Windows.Forms.Timer { Interval = 50 };
+        _poll.Tick += (_, _) => _app.PollBackupHotkey();
+        _poll.Start();
+    }
+
+    public bool PreFilterMessage(ref Message m)
+    {
+        if (m.Msg == 0x0312)
+        {
+            _app.HandleHotkey(m.WParam.ToInt32());
+            // Returning true consumes the message, so it never reaches a window procedure.
+            return true;
+        }
+
+        return false;
+    }
+}
