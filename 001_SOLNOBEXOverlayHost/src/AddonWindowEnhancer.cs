@@ -258,7 +258,7 @@ public sealed class AddonWindowEnhancer : IDisposable
         {
             EnsureWpfTypes();
             if (_fromHwnd == null) return;
-            var pid = (uint)Environment.ProcessId;
+            var pid = (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
             // Returning true on every path keeps EnumWindows going; one window that fails must not
             // stop the others from being styled.
             _ = EnumWindows((hWnd, _) =>

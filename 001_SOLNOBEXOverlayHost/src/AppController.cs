@@ -77,7 +77,7 @@ public sealed class AppController : IDisposable
         });
         Host = new AddonHostService(Settings, Localization, Windows, Sound, Nyx, Spiel,
             Path.Combine(_dataRoot, "debug.log"),
-            onSurfaceChanged: () =>
+            invalidate: () =>
             {
                 // Callbacks may arrive before the forms have window handles; BeginInvoke needs a
                 // handle, so calls are dropped until one exists.
@@ -86,12 +86,12 @@ public sealed class AppController : IDisposable
                 if (Menu.IsHandleCreated && Menu.Visible)
                     Menu.BeginInvoke(new Action(Menu.RebuildButtons));
             },
-            onCloseMenu: () =>
+            hideMenu: () =>
             {
                 if (Menu.IsHandleCreated)
                     Menu.BeginInvoke(new Action(Menu.HideMenu));
             },
-            onShowMenu: block =>
+            blockGameInput: block =>
             {
                 if (Overlay.IsHandleCreated)
                     Overlay.BeginInvoke(new Action(() =>
@@ -100,8 +100,8 @@ public sealed class AppController : IDisposable
                         else Menu.HideMenu();
                     }));
             },
-            getUiScale: () => Overlay.DeviceDpi / 96f,
-            getShiftF10Hotkey: () => Settings.Get("CoreToggleHotkey", "Shift+F10"));
+            getDpi: () => Overlay.DeviceDpi / 96f,
+            getCoreHotkey: () => Settings.Get("CoreToggleHotkey", "Shift+F10"));
         Loader = new Addons.AddonLoader(Host, ApiDllPath, HostLog);
 
         Overlay.GetAddons = () => Loader.Loaded;
@@ -196,7 +196,7 @@ public sealed class AppController : IDisposable
         // Read fresh on each reload so changes made through SetAddonEnabled apply; names compare
         // case-insensitively.
         var disabled = new HashSet<string>(
-            Settings.Get("DisabledAddons", "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+            Settings.Get("DisabledAddons", "").Split(';').Select(s => s.Trim()).Where(s => s.Length > 0),
             StringComparer.OrdinalIgnoreCase);
 
         Loader.DiscoverAndLoad(_installRoot, disabled);
@@ -230,7 +230,7 @@ public sealed class AppController : IDisposable
         var wasEnabled = addon.Enabled;
         addon.Enabled = enabled;
         var disabled = new HashSet<string>(
-            Settings.Get("DisabledAddons", "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+            Settings.Get("DisabledAddons", "").Split(';').Select(s => s.Trim()).Where(s => s.Length > 0),
             StringComparer.OrdinalIgnoreCase);
         // Both the display name and the DLL file name are written, so the add-on stays disabled
         // whichever key the loader matches against; a blank name is skipped so no empty entry
@@ -459,7 +459,7 @@ public sealed class AppController : IDisposable
     private void EnsureSafeDefaultDisabledAddons()
     {
         var disabled = new HashSet<string>(
-            Settings.Get("DisabledAddons", "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+            Settings.Get("DisabledAddons", "").Split(';').Select(s => s.Trim()).Where(s => s.Length > 0),
             StringComparer.OrdinalIgnoreCase);
 
         // The flags are checked independently, so adding a new vN block applies just that block to

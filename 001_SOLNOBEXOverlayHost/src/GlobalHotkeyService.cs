@@ -65,7 +65,7 @@ public sealed class GlobalHotkeyService : IDisposable
 
     public bool UsingKeyboardHook { get; private set; }
 
-    private nint _hook = nint.Zero;
+    private nint _hook = IntPtr.Zero;
     private bool _shiftDown;
     private bool _ctrlDown;
     private bool _altDown;
@@ -171,7 +171,7 @@ public sealed class GlobalHotkeyService : IDisposable
 
     private void InstallKeyboardHook()
     {
-        if (_hook != nint.Zero)
+        if (_hook != IntPtr.Zero)
         {
             return;
         }
@@ -187,7 +187,7 @@ public sealed class GlobalHotkeyService : IDisposable
             0);
 
         // Fallback: NULL moduleName can fail under some runtimes; try exe module.
-        if (_hook == nint.Zero)
+        if (_hook == IntPtr.Zero)
         {
             try
             {
@@ -208,7 +208,7 @@ public sealed class GlobalHotkeyService : IDisposable
             }
         }
 
-        UsingKeyboardHook = _hook != nint.Zero;
+        UsingKeyboardHook = _hook != IntPtr.Zero;
         _log(UsingKeyboardHook
             ? "Low-level keyboard hook active (Shift+F10 works under game focus)."
             : $"Keyboard hook FAILED err={Marshal.GetLastWin32Error()}");
@@ -216,10 +216,10 @@ public sealed class GlobalHotkeyService : IDisposable
 
     private void RemoveKeyboardHook()
     {
-        if (_hook != nint.Zero)
+        if (_hook != IntPtr.Zero)
         {
             NativeMethods.UnhookWindowsHookEx(_hook);
-            _hook = nint.Zero;
+            _hook = IntPtr.Zero;
         }
 
         UsingKeyboardHook = false;
@@ -234,7 +234,7 @@ public sealed class GlobalHotkeyService : IDisposable
 
         if (nCode >= 0)
         {
-            var msg = wParam.ToInt32();
+            var msg = (int)wParam;
             var info = Marshal.PtrToStructure<NativeMethods.KBDLLHOOKSTRUCT>(lParam);
             var vk = (int)info.vkCode;
             var down = msg is NativeMethods.WM_KEYDOWN or NativeMethods.WM_SYSKEYDOWN;
@@ -391,7 +391,7 @@ public sealed class GlobalHotkeyService : IDisposable
             return false;
         }
 
-        var parts = combo.Split('+', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        var parts = combo.Split('+').Select(p => p.Trim()).Where(p => p.Length > 0);
         var keyToken = (Keys)0;
         foreach (var raw in parts)
         {
@@ -442,6 +442,11 @@ public sealed class GlobalHotkeyService : IDisposable
     public void Dispose()
     {
         UnregisterAll();
-        _window.DestroyHandle();
+        // Mono's X11 driver throws destroying a window that belongs to no Control, so there the
+        // hidden hotkey window is let go instead.
+        if (NativeMethods.HWND_MESSAGE == IntPtr.Zero)
+            _window.ReleaseHandle();
+        else
+            _window.DestroyHandle();
     }
 }

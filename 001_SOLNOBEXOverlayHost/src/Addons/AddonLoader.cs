@@ -330,8 +330,8 @@ public sealed class AddonLoader
         public System.Windows.Forms.UserControl? GetSettingsControl(IAddonHost host) => null;
         public void Shutdown() { }
         public void OnOverlayVisibilityChanged(bool isVisible) { }
-        public IDictionary<string, (string De, string En)> GetLocalizations() =>
-            new Dictionary<string, (string, string)>();
+        public IDictionary<string, (string text, string? description)> GetLocalizations() =>
+            new Dictionary<string, (string, string?)>();
         public void OnExclusiveHotkey() { }
         public override string ToString() => _error;
     }

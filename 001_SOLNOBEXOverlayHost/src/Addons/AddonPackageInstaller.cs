@@ -21,7 +21,7 @@ public static class AddonPackageInstaller
         Directory.CreateDirectory(tempExtract);
         try
         {
-            ZipFile.ExtractToDirectory(zipPath, tempExtract, overwriteFiles: true);
+            ZipFile.ExtractToDirectory(zipPath, tempExtract, true);
 
             // Support zip root or single nested folder
             var sourceRoot = tempExtract;

@@ -1,0 +1,18 @@
+using System.Reflection;
+using SCOverlay.API;
+
+namespace SOLNOBEX.Overlay.Host.Addons;
+
+/// <summary>
+/// One scanned add-on DLL: where it was found, its instance and assembly, whether it is enabled,
+/// and the error that stopped it, if any.
+/// </summary>
+public sealed class LoadedAddon
+{
+    public string Folder { get; init; } = "";
+    public string DllPath { get; init; } = "";
+    public IAddon Instance { get; init; } = null!;
+    public Assembly Assembly { get; init; } = null!;
+    public bool Enabled { get; set; }
+    public string? LoadError { get; set; }
+}
