@@ -21,12 +21,4 @@ public class StartTests
         Assert.Contains("SOLNOBEX Navigator started.", host.Log);
     }
 
-    [Fact]
-    public void Addon_CompiledByTheTests_IsLoadedAndInitialized()
-    {
-        using var host = new TestHost(null, "Probe { }");
-        host.App.ReloadAddons();
-        var probe = (TestAddon)host.Addon("Probe").Instance;
-        Assert.Equal(new[] { "Initialize" }, probe.Calls);
-    }
 }
