@@ -20,5 +20,4 @@ public class StartTests
         Assert.Contains("Example add-on ready", host.Log);
         Assert.Contains("SOLNOBEX Navigator started.", host.Log);
     }
-
 }
