@@ -25,20 +25,24 @@ public sealed class WorkbenchLiveRefresh : IDisposable
 
     private void Refresh()
     {
-        try
+        // Each add-on is tried on its own, so one that throws does not stop the refresh of the
+        // others.
+        foreach (var instance in _getAddonInstances().ToList())
         {
-            foreach (var instance in _getAddonInstances().ToList())
+            try
+            {
                 instance.GetType()
                     .GetMethod("RefreshWorkbench", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null)
                     ?.Invoke(instance, null);
-        }
-        catch (Exception ex)
-        {
-            // Runs every 400 ms, so only the first failure is logged.
-            if (!_loggedOnce)
+            }
+            catch (Exception ex)
             {
-                _loggedOnce = true;
-                _log($"Workbench refresh: {(ex as TargetInvocationException)?.InnerException?.Message ?? ex.Message}");
+                // Runs every 400 ms, so only the first failure is logged.
+                if (!_loggedOnce)
+                {
+                    _loggedOnce = true;
+                    _log($"Workbench refresh: {(ex as TargetInvocationException)?.InnerException?.Message ?? ex.Message}");
+                }
             }
         }
     }
