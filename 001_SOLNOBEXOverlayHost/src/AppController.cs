@@ -111,6 +111,7 @@ public sealed class AppController : IDisposable
         Menu.GetMenuOnBack = () => Host.MenuOnBack;
         Menu.RequestShowControlPanel = ShowPanel;
         Menu.Translate = Localization.T;
+        Menu.Host = Host;
         Menu.MenuClosed += () =>
         {
             foreach (var a in Loader.Loaded.Where(x => x.Enabled && x.LoadError == null))
