@@ -431,6 +431,8 @@ public sealed class AppController : IDisposable
     public void PollBackupHotkey()
     {
         const int VK_SCROLL = 0x91;
+        // The poll timer outlives Exit and Dispose, so the backup key is released with the others.
+        if (_hotkeys == null) return;
         // Bit 0 of GetAsyncKeyState reports a press since the previous query, so this must be
         // polled often; presses between polls count once.
         if ((NativeMethods.GetAsyncKeyState(VK_SCROLL) & 1) == 0) return;
