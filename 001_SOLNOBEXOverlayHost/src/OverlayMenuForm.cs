@@ -62,7 +62,7 @@ public sealed class OverlayMenuForm : Form
     /// </summary>
     public void RebuildButtons()
     {
-        var focused = _rows.Controls.OfType<Button>().ToList().IndexOf(ActiveControl as Button);
+        var focused = _rows.Controls.OfType<Button>().ToList().IndexOf((ActiveControl as Button)!);
         _rows.SuspendLayout();
         foreach (var old in _rows.Controls.Cast<Control>().ToArray())
             old.Dispose();
