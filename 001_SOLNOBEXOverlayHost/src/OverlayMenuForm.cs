@@ -102,7 +102,7 @@ public sealed class OverlayMenuForm : Form
         Location = new Point(area.Left + (area.Width - Width) / 2, area.Top + (area.Height - Height) / 2);
 
         var buttons = _rows.Controls.OfType<Button>().ToList();
-        buttons[Math.Min(Math.Max(focused, 0), buttons.Count - 1)].Select();
+        buttons[Math.Min(Math.Max(focused, 0), buttons.Count - 1)].Focus();
     }
 
     /// <summary>

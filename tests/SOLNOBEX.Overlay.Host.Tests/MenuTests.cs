@@ -8,11 +8,11 @@ public class MenuTests
 
     static Button Find(Form f, string text) => All(f).OfType<Button>().Single(b => b.Text == text);
 
-    /// <summary>Sends a key down the way the message loop does, through the form's key handling.</summary>
-    static void Key(Form f, Keys key)
+    /// <summary>Sends a key down the way the message loop does, through the control's and its form's key handling.</summary>
+    static void Key(Control c, Keys key)
     {
-        var msg = Message.Create(f.Handle, 0x100, (IntPtr)(int)key, IntPtr.Zero);
-        f.PreProcessMessage(ref msg);
+        var msg = Message.Create(c.Handle, 0x100, (IntPtr)(int)key, IntPtr.Zero);
+        c.PreProcessMessage(ref msg);
     }
 
     [Fact]
@@ -31,7 +31,8 @@ public class MenuTests
         Find(menu, "Go").PerformClick();
         TestHost.Pump(50);
         Assert.Contains("Go", menuy.Calls);
-        Key(menu, Keys.Escape);
+        // The key goes where the keyboard focus is after the queued rebuild.
+        Key(All(menu).Single(c => c.Focused), Keys.Escape);
         Assert.False(menu.Visible);
         Assert.Equal("Visible False", menuy.Calls.Last());
     }
