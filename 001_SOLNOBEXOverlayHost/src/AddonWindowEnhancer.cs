@@ -127,12 +127,14 @@ public sealed class AddonWindowEnhancer : IDisposable
     {
         try
         {
+            var keepsOwnBackColor = true;
             if (form is ControlPanelForm or OverlayMenuForm)
             {
                 // host chrome keeps its own theme
             }
             else if (form.TransparencyKey.IsEmpty && !ChromakeySupport.IsMagentaKey(form.BackColor))
             {
+                keepsOwnBackColor = false;
                 form.Opacity = 1.0;
                 // An existing color is kept unless it is translucent or nearly black (RGB sum
                 // under 120); for example 11+18+32 = 61 counts as nearly black.
@@ -147,12 +149,16 @@ public sealed class AddonWindowEnhancer : IDisposable
             if (_hookedHwnds.Add(form.Handle))
                 form.FormClosed += (_, _) => _hookedHwnds.Remove(form.Handle);
 
-            ApplyWinFormsTree(form);
+            ApplyWinFormsTree(form, keepsOwnBackColor);
         }
         catch { }
     }
 
-    private void ApplyWinFormsTree(Control root)
+    /// <summary>
+    /// A root that keeps its own back color (host chrome, a transparency-keyed form) keeps it
+    /// through the walk as well.
+    /// </summary>
+    private void ApplyWinFormsTree(Control root, bool keepRootBackColor)
     {
         void Walk(Control c)
         {
@@ -208,16 +214,17 @@ public sealed class AddonWindowEnhancer : IDisposable
                     // The parent of an input takes the input color when its own background is
                     // translucent, nearly black or within 90 of the panel color. Otherwise the
                     // input box would not stand out from its surroundings.
-                    if (inputParent != null && (inputParent.BackColor.A < 255 || IsNearBlack(inputParent.BackColor) || ColorsTooClose(inputParent.BackColor, PanelBg)))
+                    if (inputParent != null && !(keepRootBackColor && inputParent == root) && (inputParent.BackColor.A < 255 || IsNearBlack(inputParent.BackColor) || ColorsTooClose(inputParent.BackColor, PanelBg)))
                         inputParent.BackColor = Color.FromArgb(255, InputBg.R, InputBg.G, InputBg.B);
                 }
-                else if (c is Panel or Form)
+                else if ((c is Panel or Form) && !(keepRootBackColor && c == root))
                 {
                     if (c.BackColor.A < 255 || IsNearBlack(c.BackColor))
                         c.BackColor = PanelBg;
                 }
 
-                if (!string.IsNullOrWhiteSpace(c.Text))
+                // An input's text is what the user typed or chose, so it is never translated.
+                if (!isInput && !string.IsNullOrWhiteSpace(c.Text))
                 {
                     var loc = _loc.T(c.Text);
                     // The text is only assigned when the translation differs, which avoids
@@ -417,7 +424,8 @@ public sealed class AddonWindowEnhancer : IDisposable
             if (omnia)
                 ThemeOmniaReadable(el, t, name);
 
-            if (name is "TextBox" or "Window" or "TextBlock")
+            // A TextBox's text is the user's input, so it is not translated.
+            if (name is "Window" or "TextBlock")
             {
                 TranslateStringProp(el, t, "Text");
                 TranslateStringProp(el, t, "Title");

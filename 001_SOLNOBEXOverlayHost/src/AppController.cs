@@ -247,12 +247,13 @@ public sealed class AppController : IDisposable
 
         try
         {
-            // Initialize runs when turning on an add-on that was off or had failed, so an errored
-            // add-on can be retried by toggling it on again; turning on one that is already
-            // running does nothing.
-            if (enabled && (addon.LoadError != null || !wasEnabled))
+            // Initialize runs when turning on an add-on that had failed, so an errored add-on can
+            // be retried by toggling it on again, or one that was off and not initialised; one
+            // still initialised, running or disabled without a shutdown, is not initialised twice.
+            if (enabled && (addon.LoadError != null || !wasEnabled && !addon.Initialized))
             {
                 addon.Instance.Initialize(Host);
+                addon.Initialized = true;
                 addon.LoadError = null;
                 try { Localization.RegisterAddonLocalizations(addon.Instance.GetLocalizations()); } catch { }
             }
@@ -260,11 +261,12 @@ public sealed class AppController : IDisposable
             {
                 try { addon.Instance.OnOverlayVisibilityChanged(false); } catch { }
                 // Only the compass add-on is shut down on disable; every other add-on stays
-                // initialised and just receives the hidden notification, so re-enabling it calls
-                // Initialize on a live instance.
+                // initialised and just receives the hidden notification, so re-enabling it does not
+                // call Initialize again.
                 if (IsCompassAddon(addon))
                 {
                     try { addon.Instance.Shutdown(); } catch { }
+                    addon.Initialized = false;
                 }
             }
         }

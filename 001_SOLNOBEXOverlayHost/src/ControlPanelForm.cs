@@ -68,11 +68,12 @@ public sealed class ControlPanelForm : Form
         var menuBtn = MakeButton("Open Menu", true);
         menuBtn.Click += (_, _) => _app.ToggleMenu();
         var refineryBtn = MakeButton("Open Refinery", true);
-        // Toggles the menu before asking for the refinery so the quick-open has a visible menu to
-        // act on.
+        // Opens the menu, unless it is open already, before asking for the refinery so the
+        // quick-open has a visible menu to act on.
         refineryBtn.Click += (_, _) =>
         {
-            _app.ToggleMenu();
+            if (!_app.Menu.Visible)
+                _app.ToggleMenu();
             _app.OpenRefineryQuick();
             AppendStatus("Refinery quick-open requested.");
         };
@@ -209,10 +210,12 @@ public sealed class ControlPanelForm : Form
         if (_addonList.SelectedItems[0].Tag is not LoadedAddon loaded)
             return;
 
-        // Setting Checked raises ItemChecked, which may already call SetAddonEnabled; the explicit
-        // call after it means the app can be asked twice for one click.
-        _addonList.SelectedItems[0].Checked = enabled;
-        _app.SetAddonEnabled(loaded, enabled);
+        // Changing Checked raises ItemChecked, which asks the app itself; the app is asked here only
+        // when the check box already shows the requested state.
+        if (_addonList.SelectedItems[0].Checked != enabled)
+            _addonList.SelectedItems[0].Checked = enabled;
+        else
+            _app.SetAddonEnabled(loaded, enabled);
     }
 
     private void InstallZip()

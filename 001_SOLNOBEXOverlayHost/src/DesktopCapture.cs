@@ -32,9 +32,18 @@ internal static class DesktopCapture
             var width = Math.Max(1, bounds.Width);
             var height = Math.Max(1, bounds.Height);
             var shot = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-            using var g = Graphics.FromImage(shot);
-            g.CopyFromScreen(bounds.X, bounds.Y, 0, 0, bounds.Size, CopyPixelOperation.SourceCopy);
-            return shot;
+            try
+            {
+                using var g = Graphics.FromImage(shot);
+                g.CopyFromScreen(bounds.X, bounds.Y, 0, 0, bounds.Size, CopyPixelOperation.SourceCopy);
+                return shot;
+            }
+            catch
+            {
+                // A failed copy releases the bitmap, which nobody else gets to dispose.
+                shot.Dispose();
+                throw;
+            }
         }
         finally
         {

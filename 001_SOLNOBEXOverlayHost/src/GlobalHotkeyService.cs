@@ -69,6 +69,7 @@ public sealed class GlobalHotkeyService : IDisposable
     private bool _shiftDown;
     private bool _ctrlDown;
     private bool _altDown;
+    private readonly HashSet<int> _keysDown = new();
     private readonly List<AddonBinding> _addonBindings = new();
     private int _lastId = -1;
     private DateTime _lastFire = DateTime.MinValue;
@@ -110,9 +111,10 @@ public sealed class GlobalHotkeyService : IDisposable
 
     public void SetAddonHotkeys(IEnumerable<(string Id, string Combo, Action Callback)> items)
     {
+        // The old bindings are released while they are still known, whatever their ids.
+        UnregisterAll();
         _addonBindings.Clear();
-        // Add-on ids start at 100. UnregisterAll only clears 100-159, so add-ons beyond the
-        // sixtieth stay registered after a clear.
+        // Add-on ids start at 100.
         var nextId = 100;
         foreach (var item in items)
         {
@@ -145,6 +147,12 @@ public sealed class GlobalHotkeyService : IDisposable
         for (var id = 100; id < 160; id++)
         {
             NativeMethods.UnregisterHotKey(_window.Handle, id);
+        }
+
+        // Add-ons beyond the sixtieth have ids past that range.
+        foreach (var b in _addonBindings)
+        {
+            NativeMethods.UnregisterHotKey(_window.Handle, b.Id);
         }
 
         ShiftF10Registered = false;
@@ -224,6 +232,7 @@ public sealed class GlobalHotkeyService : IDisposable
 
         UsingKeyboardHook = false;
         _hookProc = null;
+        _keysDown.Clear();
     }
 
     private nint HookCallback(int nCode, nint wParam, nint lParam)
@@ -239,6 +248,16 @@ public sealed class GlobalHotkeyService : IDisposable
             var vk = (int)info.vkCode;
             var down = msg is NativeMethods.WM_KEYDOWN or NativeMethods.WM_SYSKEYDOWN;
             var up = msg is NativeMethods.WM_KEYUP or NativeMethods.WM_SYSKEYUP;
+            // A held key repeats its key-down with no key-up between; like MOD_NOREPEAT on the
+            // registered hotkeys, only the first one counts as a press.
+            if (up)
+            {
+                _keysDown.Remove(vk);
+            }
+            else if (down && !_keysDown.Add(vk))
+            {
+                down = false;
+            }
 
             // 160/161, 162/163 and 164/165 are the left and right variants of Shift, Ctrl and Alt
             // that low-level hooks report.
@@ -300,11 +319,11 @@ public sealed class GlobalHotkeyService : IDisposable
 
             if (down && vk == 0x79 && _shiftDown)
             {
-                // Ctrl+Shift+F10 goes to id 4, the same id as Ctrl+Shift+H, not to id 2 as it does
-                // on the RegisterHotKey path.
+                // Ctrl+Shift+F10 goes to id 2, as on the RegisterHotKey path, so Dispatch drops the
+                // duplicate when both report one press.
                 if (_ctrlDown)
                 {
-                    Dispatch(4);
+                    Dispatch(2);
                 }
                 else
                 {
@@ -376,9 +395,9 @@ public sealed class GlobalHotkeyService : IDisposable
                 _onHotkey(id);
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // ignore
+            _log($"Hotkey {id} failed: {ex.Message}");
         }
     }
 

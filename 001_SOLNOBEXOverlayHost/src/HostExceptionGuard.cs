@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,6 +16,8 @@ internal static class HostExceptionGuard
 {
     private static int _wpfHooked;
     private static int _dialogBusy;
+    /// <summary>Each dispatcher gets the handler once, however often or from where it is found.</summary>
+    private static readonly HashSet<object> _hookedDispatchers = new();
 
     public static void Install()
     {
@@ -117,6 +120,11 @@ internal static class HostExceptionGuard
     {
         try
         {
+            if (!_hookedDispatchers.Add(dispatcher))
+            {
+                return;
+            }
+
             var eventInfo = dispatcher.GetType().GetEvent("UnhandledException");
             if (eventInfo is null)
             {

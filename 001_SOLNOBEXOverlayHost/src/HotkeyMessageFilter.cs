@@ -3,8 +3,8 @@ using System.Windows.Forms;
 namespace SOLNOBEX.Overlay.Host;
 
 /// <summary>
-/// Turns WM_HOTKEY (0x0312) messages on this thread into AppController hotkey ids, and polls the
-/// backup hotkey every 50 ms.
+/// Turns WM_HOTKEY (0x0312) messages posted to this thread, not to a window, into AppController
+/// hotkey ids, and polls the backup hotkey every 50 ms.
 /// </summary>
 internal sealed class HotkeyMessageFilter : IMessageFilter
 {
@@ -21,7 +21,9 @@ internal sealed class HotkeyMessageFilter : IMessageFilter
 
     public bool PreFilterMessage(ref Message m)
     {
-        if (m.Msg == 0x0312)
+        // A WM_HOTKEY addressed to a window, such as GlobalHotkeyService's, goes on to that window,
+        // whose Dispatch drops the duplicate that the keyboard hook reports for the same press.
+        if (m.Msg == 0x0312 && m.HWnd == IntPtr.Zero)
         {
             _app.HandleHotkey(m.WParam.ToInt32());
             // Returning true consumes the message, so it never reaches a window procedure.

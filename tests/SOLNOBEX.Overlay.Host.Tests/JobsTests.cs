@@ -56,10 +56,16 @@ public class JobsTests
         using var host = new TestHost();
         var work = Path.Combine(host.ConfigHome, "zip");
         TestHost.BuildAddon(work, "JobsZipped { }", Path.Combine(work, "pkg", "Inner", "JobsZipped.dll"));
+        // A dependency that sorts before the add-on does not name the package.
+        File.WriteAllBytes(Path.Combine(work, "pkg", "Inner", "Aaa.dll"), new byte[] { 1, 2, 3 });
         ZipFile.CreateFromDirectory(Path.Combine(work, "pkg"), Path.Combine(work, "good.zip"));
         Directory.CreateDirectory(Path.Combine(work, "empty", "Inner"));
         File.WriteAllText(Path.Combine(work, "empty", "Inner", "readme.txt"), "no add-on");
         ZipFile.CreateFromDirectory(Path.Combine(work, "empty"), Path.Combine(work, "bad.zip"));
+        // "...dll" has the stem "..", the packages folder's parent.
+        Directory.CreateDirectory(Path.Combine(work, "up"));
+        File.WriteAllBytes(Path.Combine(work, "up", "...dll"), new byte[] { 1, 2, 3 });
+        ZipFile.CreateFromDirectory(Path.Combine(work, "up"), Path.Combine(work, "up.zip"));
         var dest = Path.Combine(host.App.PackagesRoot, "JobsZipped");
         try
         {
@@ -68,11 +74,15 @@ public class JobsTests
             Assert.Equal(new[] { "Initialize" }, Of(host, "JobsZipped").Calls);
 
             var before = Directory.GetDirectories(host.App.PackagesRoot);
-            var error = "";
-            try { host.App.InstallAddonZip(Path.Combine(work, "bad.zip")); }
-            catch (InvalidOperationException ex) { error = ex.Message; }
-            Assert.Equal("ZIP does not contain an addon DLL.", error);
-            Assert.Equal(before, Directory.GetDirectories(host.App.PackagesRoot));
+            foreach (var (zip, message) in new[] { ("bad.zip", "ZIP does not contain an addon DLL."),
+                         ("up.zip", "Addon DLL name is not a valid package name.") })
+            {
+                var error = "";
+                try { host.App.InstallAddonZip(Path.Combine(work, zip)); }
+                catch (InvalidOperationException ex) { error = ex.Message; }
+                Assert.Equal(message, error);
+                Assert.Equal(before, Directory.GetDirectories(host.App.PackagesRoot));
+            }
         }
         finally
         {
@@ -83,20 +93,13 @@ public class JobsTests
     [Fact]
     public void SetAddonEnabled_WritesNameAndStem_Initialises_AndRecordsAFailedInitialize()
     {
-        // Initialize throws on its second call only.
+        // Discovered disabled; Initialize throws on its first call only.
         using var host = new TestHost(null, "Tog { int n; public override string Name => \"Toggle Me\"; " +
-            "public override void Initialize(IAddonHost h) { if (++n == 2) throw new Exception(\"again\"); base.Initialize(h); } }");
+            "public override void Initialize(IAddonHost h) { if (++n == 1) throw new Exception(\"again\"); base.Initialize(h); } }");
+        host.App.Settings.Set("DisabledAddons", "Tog");
         host.App.ReloadAddons();
         var tog = host.Addon("Toggle Me");
-        host.App.Panel.Show();
-        TestHost.Pump(50);
-
-        // Off through the panel's check box, as the user does.
-        host.App.Panel.Controls.OfType<ListView>().Single().Items[0].Checked = false;
-        Assert.False(tog.Enabled);
-        Assert.Contains("Toggle Me", Disabled(host));
-        Assert.Contains("Tog", Disabled(host));
-        Assert.Equal(new[] { "Initialize", "Visible False" }, Of(host, "Toggle Me").Calls);
+        Assert.Empty(Of(host, "Toggle Me").Calls);
 
         host.App.SetAddonEnabled(tog, true);
         Assert.True(tog.Enabled);
@@ -106,7 +109,19 @@ public class JobsTests
 
         host.App.SetAddonEnabled(tog, true);
         Assert.Null(tog.LoadError);
-        Assert.Equal(new[] { "Initialize", "Visible False", "Initialize" }, Of(host, "Toggle Me").Calls);
+        Assert.Equal(new[] { "Initialize" }, Of(host, "Toggle Me").Calls);
+
+        // Off through the panel's check box, as the user does, and on again: the add-on was not
+        // shut down, so it is not initialised twice.
+        host.App.Panel.Show();
+        TestHost.Pump(50);
+        host.App.Panel.Controls.OfType<ListView>().Single().Items[0].Checked = false;
+        Assert.False(tog.Enabled);
+        Assert.Contains("Toggle Me", Disabled(host));
+        Assert.Contains("Tog", Disabled(host));
+        host.App.SetAddonEnabled(tog, true);
+        Assert.True(tog.Enabled);
+        Assert.Equal(new[] { "Initialize", "Visible False" }, Of(host, "Toggle Me").Calls);
     }
 
     [Fact]
@@ -135,6 +150,30 @@ public class JobsTests
         TestHost.Press(Keys.Scroll);
         TestHost.Pump(150);
         Assert.True(menu.Visible);
+
+        // Shift+F10 held past the 280 ms in which a repeat is dropped: its repeated key-down is no
+        // new press.
+        TestHost.StubKeyEvent((int)Keys.ShiftKey, 1);
+        TestHost.StubKeyEvent((int)Keys.F10, 1);
+        TestHost.Pump(300);
+        TestHost.StubKeyEvent((int)Keys.F10, 1);
+        TestHost.Pump(50);
+        TestHost.StubKeyEvent((int)Keys.F10, 0);
+        TestHost.StubKeyEvent((int)Keys.ShiftKey, 0);
+        Assert.False(menu.Visible);
+
+        // Ctrl+Shift+F10 reaches the hook and, as WM_HOTKEY through the message loop's filter, the
+        // hotkey window: one reset.
+        var resets = 0;
+        host.App.Windows.ToastRequested += (_, _, _, _) => resets++;
+        var service = typeof(AppController).GetField("_hotkeys", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(host.App);
+        var window = (NativeWindow)typeof(GlobalHotkeyService).GetField("_window", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!;
+        var m = Message.Create(window.Handle, 0x0312, (IntPtr)2, IntPtr.Zero);
+        TestHost.Press(Keys.ControlKey, Keys.ShiftKey, Keys.F10);
+        if (!new HotkeyMessageFilter(host.App).PreFilterMessage(ref m))
+            typeof(NativeWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, new object[] { m });
+        TestHost.Pump(50);
+        Assert.Equal(1, resets);
     }
 
     [Fact]
@@ -224,15 +263,22 @@ public class JobsTests
             "new Dictionary<string, (string, string)> { [\"Ore\"] = (\"Erz\", null) }; }");
         host.App.Start();
         var label = new Label { Text = "Ore", ForeColor = Color.Black };
+        var typed = new TextBox { Text = "Ore" };
         using var form = new Form { Text = "Ore", BackColor = Color.Black };
         form.Controls.Add(label);
         form.Show();
+        // A black-keyed form keeps its key colour; so does its root behind an input.
+        using var keyed = new Form { BackColor = Color.Black, TransparencyKey = Color.Black };
+        keyed.Controls.Add(typed);
+        keyed.Show();
         TestHost.Pump(500);
 
         Assert.Equal(Color.FromArgb(255, 11, 18, 32), form.BackColor);
         Assert.Equal(Color.FromArgb(255, 245, 240, 230), label.ForeColor);
         Assert.Equal("Erz", form.Text);
         Assert.Equal("Erz", label.Text);
+        Assert.Equal("Ore", typed.Text);
+        Assert.Equal(Color.Black, keyed.BackColor);
     }
 
     [Fact]
@@ -280,6 +326,15 @@ public class JobsTests
 
         Assert.Equal(new[] { "SOLNOBEX Navigator — addon error" }, boxes);
         Assert.Contains("InvalidOperationException: kaputt", trace.ToString());
+
+        // The enhancer's scans call the hook again and again: the thread's WPF dispatcher keeps one
+        // handler, so one error makes one report.
+        var dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+        HostExceptionGuard.TryHookWpfDispatcher();
+        HostExceptionGuard.TryHookWpfDispatcher();
+        var handlers = typeof(System.Windows.Threading.Dispatcher).GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+            .Single(f => f.FieldType == typeof(System.Windows.Threading.DispatcherUnhandledExceptionEventHandler));
+        Assert.Single(((Delegate)handlers.GetValue(dispatcher)!).GetInvocationList());
         TestHost.Press(Keys.ShiftKey, Keys.F10);
         TestHost.Pump(50);
         Assert.True(host.App.Menu.Visible);

@@ -41,7 +41,7 @@ public sealed class TestHost : IDisposable
 
     /// <summary>The stand-in keyboard of stubs/user32.c.</summary>
     [DllImport("user32.dll")]
-    private static extern void StubKeyEvent(int vk, int down);
+    public static extern void StubKeyEvent(int vk, int down);
 
     public static void Press(params Keys[] keys)
     {

@@ -266,6 +266,7 @@ public sealed class AddonLoader
                 try
                 {
                     instance.Initialize(_host);
+                    loaded.Initialized = true;
                     _log($"Loaded addon '{instance.Name}' v{instance.Version} by {instance.Author} from {dllPath}");
                 }
                 catch (Exception initEx)

@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text;
 
 namespace SOLNOBEX.Overlay.Host.Addons;
 
@@ -30,15 +31,21 @@ public static class AddonPackageInstaller
             if (entries.Length == 1 && Directory.Exists(entries[0]))
                 sourceRoot = entries[0];
 
-            // The first non-API DLL found decides the package name. With several DLLs, enumeration
-            // order decides which one wins.
-            var dll = Directory.EnumerateFiles(sourceRoot, "*.dll", SearchOption.AllDirectories)
-                .FirstOrDefault(f => !Path.GetFileName(f).Equals("SCOverlay.API.dll", StringComparison.OrdinalIgnoreCase));
+            // The add-on DLL decides the package name: the first non-API DLL that references the
+            // API, so a dependency that sorts before it does not; without one, the first non-API DLL.
+            var dlls = Directory.EnumerateFiles(sourceRoot, "*.dll", SearchOption.AllDirectories)
+                .Where(f => !Path.GetFileName(f).Equals("SCOverlay.API.dll", StringComparison.OrdinalIgnoreCase)).ToList();
+            var dll = dlls.FirstOrDefault(ReferencesApi) ?? dlls.FirstOrDefault();
             if (dll is null)
                 throw new InvalidOperationException("ZIP does not contain an addon DLL.");
 
             var stem = Path.GetFileNameWithoutExtension(dll);
             var dest = Path.Combine(packagesRoot, stem);
+            // The package must be a folder directly inside packagesRoot: a stem such as "." or ".."
+            // names the packages folder or its parent, which the delete below would wipe.
+            if (Path.GetDirectoryName(Path.GetFullPath(dest).TrimEnd(Path.DirectorySeparatorChar))
+                != Path.GetFullPath(packagesRoot).TrimEnd(Path.DirectorySeparatorChar))
+                throw new InvalidOperationException("Addon DLL name is not a valid package name.");
             // Reinstalling replaces the old package completely, so no stale files survive.
             if (Directory.Exists(dest))
                 Directory.Delete(dest, recursive: true);
@@ -74,4 +81,8 @@ public static class AddonPackageInstaller
             try { Directory.Delete(tempExtract, recursive: true); } catch { }
         }
     }
+
+    /// <summary>Whether the DLL's metadata names SCOverlay.API, the assembly add-ons are built against.</summary>
+    private static bool ReferencesApi(string dll) =>
+        Encoding.ASCII.GetString(File.ReadAllBytes(dll)).Contains("SCOverlay.API");
 }

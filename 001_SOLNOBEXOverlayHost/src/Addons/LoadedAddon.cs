@@ -15,4 +15,6 @@ public sealed class LoadedAddon
     public Assembly Assembly { get; init; } = null!;
     public bool Enabled { get; set; }
     public string? LoadError { get; set; }
+    /// <summary>Initialize has run with no Shutdown since: the instance is live, even while disabled.</summary>
+    public bool Initialized { get; set; }
 }
