@@ -60,7 +60,7 @@ public sealed class AddonWindowEnhancer : IDisposable
 
     private delegate bool EnumWindowsProc(nint hWnd, nint lParam);
 
-    private Type? _vthType;
+    private Type? _visualTreeHelperType;
     private MethodInfo? _getChildrenCount;
     private MethodInfo? _getChild;
     private MethodInfo? _getParent;
@@ -176,16 +176,16 @@ public sealed class AddonWindowEnhancer : IDisposable
                         // before the text color is chosen.
                         if (btn.BackColor.GetBrightness() > 0.72f || btn.BackColor.A < 200)
                             btn.BackColor = ButtonFill;
-                        var bil = btn.BackColor.GetBrightness();
-                        var fil = btn.ForeColor.GetBrightness();
+                        var backBrightness = btn.BackColor.GetBrightness();
+                        var foreBrightness = btn.ForeColor.GetBrightness();
                         // Light on light gets dark ink; on a dark face (brightness under 0.45)
                         // text always becomes light. In the 0.45 to 0.55 band the color is left as
                         // it is.
-                        if (bil > 0.55f && fil > 0.55f)
+                        if (backBrightness > 0.55f && foreBrightness > 0.55f)
                             btn.ForeColor = ButtonInk;
-                        else if (bil < 0.45f && fil < 0.45f)
+                        else if (backBrightness < 0.45f && foreBrightness < 0.45f)
                             btn.ForeColor = PanelFg;
-                        else if (bil < 0.45f)
+                        else if (backBrightness < 0.45f)
                             btn.ForeColor = PanelFg;
                     }
                     else if (IsNearBlack(c.ForeColor) || c.ForeColor.GetBrightness() < 0.45f)
@@ -339,17 +339,17 @@ public sealed class AddonWindowEnhancer : IDisposable
 
     private void EnsureWpfTypes()
     {
-        // Runs once per enhancer: _vthType is the sentinel, so if VisualTreeHelper could not be
-        // resolved the lookups are retried on every call and the brushes are rebuilt each time.
-        if (_vthType != null) return;
-        _vthType = Type.GetType("System.Windows.Media.VisualTreeHelper, PresentationCore");
-        if (_vthType != null)
+        // Runs once per enhancer: _visualTreeHelperType is the sentinel, so if VisualTreeHelper could
+        // not be resolved the lookups are retried on every call and the brushes are rebuilt each time.
+        if (_visualTreeHelperType != null) return;
+        _visualTreeHelperType = Type.GetType("System.Windows.Media.VisualTreeHelper, PresentationCore");
+        if (_visualTreeHelperType != null)
         {
-            _getChildrenCount = _vthType.GetMethods(BindingFlags.Public | BindingFlags.Static)
+            _getChildrenCount = _visualTreeHelperType.GetMethods(BindingFlags.Public | BindingFlags.Static)
                 .FirstOrDefault(m => m.Name == "GetChildrenCount" && m.GetParameters().Length == 1);
-            _getChild = _vthType.GetMethods(BindingFlags.Public | BindingFlags.Static)
+            _getChild = _visualTreeHelperType.GetMethods(BindingFlags.Public | BindingFlags.Static)
                 .FirstOrDefault(m => m.Name == "GetChild" && m.GetParameters().Length == 2);
-            _getParent = _vthType.GetMethods(BindingFlags.Public | BindingFlags.Static)
+            _getParent = _visualTreeHelperType.GetMethods(BindingFlags.Public | BindingFlags.Static)
                 .FirstOrDefault(m => m.Name == "GetParent" && m.GetParameters().Length == 1);
         }
 
@@ -454,9 +454,9 @@ public sealed class AddonWindowEnhancer : IDisposable
             if (content != null && content is not string && content is not ValueType && IsWpfVisual(content)
                 && !IsNonVisualDocument(content.GetType(), content.GetType().Name))
                 WalkWpfVisual(content, depth + 1, omnia);
-            var child2 = t.GetProperty("Child")?.GetValue(el);
-            if (child2 != null && IsWpfVisual(child2) && !IsNonVisualDocument(child2.GetType(), child2.GetType().Name))
-                WalkWpfVisual(child2, depth + 1, omnia);
+            var singleChild = t.GetProperty("Child")?.GetValue(el);
+            if (singleChild != null && IsWpfVisual(singleChild) && !IsNonVisualDocument(singleChild.GetType(), singleChild.GetType().Name))
+                WalkWpfVisual(singleChild, depth + 1, omnia);
         }
         catch { }
     }

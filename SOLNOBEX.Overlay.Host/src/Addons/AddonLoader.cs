@@ -199,7 +199,7 @@ public sealed class AddonLoader
             {
                 // The API assembly must come from the default context. This makes IAddon the same
                 // type for host and add-on, so the cast and the IsAssignableFrom check work.
-                if (name.Name.equals_ignore("SCOverlay.API"))
+                if (name.Name.EqualsIgnoreCase("SCOverlay.API"))
                     return AssemblyLoadContext.Default.LoadFromAssemblyPath(_apiAssemblyPath);
 
                 var inFolder = Path.Combine(folder, name.Name + ".dll");
@@ -340,6 +340,6 @@ public sealed class AddonLoader
 
 internal static class StringExt
 {
-    public static bool equals_ignore(this string? a, string b) =>
+    public static bool EqualsIgnoreCase(this string? a, string b) =>
         string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 }

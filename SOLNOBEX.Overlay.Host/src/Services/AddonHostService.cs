@@ -296,14 +296,14 @@ public sealed class AddonHostService : IAddonHost, IDisposable
 
     private void WriteLog(string level, string message, Exception? ex)
     {
-        var brand = $"{DateTime.Now:HH:mm:ss.fff} [{level}] {message}";
+        var line = $"{DateTime.Now:HH:mm:ss.fff} [{level}] {message}";
         if (ex is not null)
-            brand += $" | {ex.GetType().Name}: {_loc.T(ex.Message)}";
+            line += $" | {ex.GetType().Name}: {_loc.T(ex.Message)}";
         // The same lock guards the buffer and the file append, so entries land in the file in the
         // same order as in memory. GetRecentLog takes this lock too.
         lock (_logGate)
         {
-            _logBuffer.Add(brand);
+            _logBuffer.Add(line);
             // Trim only after the buffer passes 1000 entries, cutting it back to the newest 800,
             // so the RemoveRange cost is paid about once per 200 writes rather than on every line.
             // Example: at 1001 entries, 201 are removed and 800 remain.
@@ -314,7 +314,7 @@ public sealed class AddonHostService : IAddonHost, IDisposable
                 var dir = Path.GetDirectoryName(_logPath);
                 if (!string.IsNullOrEmpty(dir))
                     Directory.CreateDirectory(dir);
-                File.AppendAllText(_logPath, brand + Environment.NewLine);
+                File.AppendAllText(_logPath, line + Environment.NewLine);
             }
             catch
             {
