@@ -87,18 +87,21 @@ public sealed class GlobalHotkeyService : IDisposable
         // registrations behind.
         UnregisterAll();
 
-        ShiftF10Registered = TryRegister(1, NativeMethods.MOD_SHIFT | NativeMethods.MOD_NOREPEAT, 0x79, "Shift+F10");
-        TryRegister(2,
+        ShiftF10Registered = TryRegister(AppController.HotkeyToggleMenu,
+            NativeMethods.MOD_SHIFT | NativeMethods.MOD_NOREPEAT,
+            (uint)Keys.F10,
+            "Shift+F10");
+        TryRegister(AppController.HotkeyClickThrough,
             NativeMethods.MOD_SHIFT | NativeMethods.MOD_CONTROL | NativeMethods.MOD_NOREPEAT,
-            0x79,
+            (uint)Keys.F10,
             "Ctrl+Shift+F10");
-        TryRegister(3,
+        TryRegister(AppController.HotkeyControlPanel,
             NativeMethods.MOD_SHIFT | NativeMethods.MOD_CONTROL | NativeMethods.MOD_NOREPEAT,
-            0x50,
+            (uint)Keys.P,
             "Ctrl+Shift+P");
-        TryRegister(4,
+        TryRegister(AppController.HotkeyForceReset,
             NativeMethods.MOD_SHIFT | NativeMethods.MOD_CONTROL | NativeMethods.MOD_NOREPEAT,
-            0x48,
+            (uint)Keys.H,
             "Ctrl+Shift+H");
 
         foreach (var b in _addonBindings)
@@ -139,7 +142,7 @@ public sealed class GlobalHotkeyService : IDisposable
 
     public void UnregisterAll()
     {
-        for (var i = 1; i <= 4; i++)
+        for (var i = AppController.HotkeyToggleMenu; i <= AppController.HotkeyForceReset; i++)
         {
             NativeMethods.UnregisterHotKey(_window.Handle, i);
         }
@@ -259,9 +262,8 @@ public sealed class GlobalHotkeyService : IDisposable
                 down = false;
             }
 
-            // 160/161, 162/163 and 164/165 are the left and right variants of Shift, Ctrl and Alt
-            // that low-level hooks report.
-            if (vk is VK_SHIFT_KEY or 160 or 161)
+            // Low-level hooks report the left and right variants of Shift, Ctrl and Alt.
+            if (vk is VK_SHIFT_KEY or (int)Keys.LShiftKey or (int)Keys.RShiftKey)
             {
                 if (down)
                 {
@@ -273,7 +275,7 @@ public sealed class GlobalHotkeyService : IDisposable
                 }
             }
 
-            if (vk is VK_CONTROL_KEY or 162 or 163)
+            if (vk is VK_CONTROL_KEY or (int)Keys.LControlKey or (int)Keys.RControlKey)
             {
                 if (down)
                 {
@@ -285,7 +287,7 @@ public sealed class GlobalHotkeyService : IDisposable
                 }
             }
 
-            if (vk is VK_ALT_KEY or 164 or 165)
+            if (vk is VK_ALT_KEY or (int)Keys.LMenu or (int)Keys.RMenu)
             {
                 if (down)
                 {
@@ -317,26 +319,26 @@ public sealed class GlobalHotkeyService : IDisposable
                 }
             }
 
-            if (down && vk == 0x79 && _shiftDown)
+            if (down && vk == (int)Keys.F10 && _shiftDown)
             {
-                // Ctrl+Shift+F10 goes to id 2, as on the RegisterHotKey path, so Dispatch drops the
-                // duplicate when both report one press.
+                // Ctrl+Shift+F10 goes to the click-through id, as on the RegisterHotKey path, so
+                // Dispatch drops the duplicate when both report one press.
                 if (_ctrlDown)
                 {
-                    Dispatch(2);
+                    Dispatch(AppController.HotkeyClickThrough);
                 }
                 else
                 {
-                    Dispatch(1);
+                    Dispatch(AppController.HotkeyToggleMenu);
                 }
             }
-            else if (down && vk == 0x50 && _shiftDown && _ctrlDown)
+            else if (down && vk == (int)Keys.P && _shiftDown && _ctrlDown)
             {
-                Dispatch(3);
+                Dispatch(AppController.HotkeyControlPanel);
             }
-            else if (down && vk == 0x48 && _shiftDown && _ctrlDown)
+            else if (down && vk == (int)Keys.H && _shiftDown && _ctrlDown)
             {
-                Dispatch(4);
+                Dispatch(AppController.HotkeyForceReset);
             }
         }
 
@@ -411,7 +413,7 @@ public sealed class GlobalHotkeyService : IDisposable
         }
 
         var parts = combo.Split('+').Select(p => p.Trim()).Where(p => p.Length > 0);
-        var keyToken = (Keys)0;
+        var keyToken = Keys.None;
         foreach (var raw in parts)
         {
             // "Control" is rewritten to "Ctrl", so both spellings parse. Only the last
@@ -447,14 +449,14 @@ public sealed class GlobalHotkeyService : IDisposable
             }
         }
 
-        if (keyToken == 0)
+        if (keyToken == Keys.None)
         {
             return false;
         }
 
         // The low 16 bits hold the key code; modifier flags that Keys.Parse may carry, such as
         // "Shift" inside the Keys value, are dropped here.
-        vk = (uint)keyToken & 0xFFFF;
+        vk = (uint)(keyToken & Keys.KeyCode);
         return vk != 0;
     }
 

@@ -23,7 +23,7 @@ internal sealed class HotkeyMessageFilter : IMessageFilter
     {
         // A WM_HOTKEY addressed to a window, such as GlobalHotkeyService's, goes on to that window,
         // whose Dispatch drops the duplicate that the keyboard hook reports for the same press.
-        if (m.Msg == 0x0312 && m.HWnd == IntPtr.Zero)
+        if (m.Msg == NativeMethods.WM_HOTKEY && m.HWnd == IntPtr.Zero)
         {
             _app.HandleHotkey(m.WParam.ToInt32());
             // Returning true consumes the message, so it never reaches a window procedure.
