@@ -61,7 +61,7 @@ public sealed class AppController : IDisposable
         Menu = new OverlayMenuForm();
         Nyx = new NyxThemeService();
         Spiel = new SpielPfadeService();
-        Sound = new SoundService(m => HostLog(m));
+        Sound = new SoundService(HostLog);
         // The window service reports passthrough changes from outside the UI thread, so menu show
         // and hide are marshalled through the overlay's message loop.
         Windows = new WindowService(Overlay, HostLog, passthrough =>
@@ -520,7 +520,7 @@ public sealed class AppController : IDisposable
         _windowEnhancer = new AddonWindowEnhancer(Localization, HostLog);
         _workbenchLive?.Dispose();
         _workbenchLive = new WorkbenchLiveRefresh(() =>
-            Loader.Loaded.Where(a => a.Enabled && a.LoadError == null).Select(a => (object)a.Instance), HostLog);
+            Loader.Loaded.Where(a => a.Enabled && a.LoadError == null).Select(a => a.Instance), HostLog);
         if (_filter == null)
             _filter = new HotkeyMessageFilter(this);
         Application.AddMessageFilter(_filter);

@@ -313,7 +313,7 @@ public sealed class ControlPanelForm : Form
     private void RefreshLog()
     {
         var lines = _app.Host.GetRecentLog(200);
-        _logBox.Lines = System.Linq.Enumerable.ToArray(lines);
+        _logBox.Lines = lines.ToArray();
         // Moves the caret to the end so the newest of the up to 200 lines stays in view.
         _logBox.SelectionStart = _logBox.TextLength;
         _logBox.ScrollToCaret();

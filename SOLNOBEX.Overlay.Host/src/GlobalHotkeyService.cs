@@ -78,7 +78,7 @@ public sealed class GlobalHotkeyService : IDisposable
     {
         _onHotkey = onHotkey;
         _log = log;
-        _window = new HotkeyWindow(id => Dispatch(id));
+        _window = new HotkeyWindow(Dispatch);
     }
 
     public void RegisterAll()

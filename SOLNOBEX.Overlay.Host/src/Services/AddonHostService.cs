@@ -292,7 +292,7 @@ public sealed class AddonHostService : IAddonHost, IDisposable
         }
     }
 
-    public Task<Image?> TakeScreenshotAsync() => TakeScreenshotAsync((string?)null);
+    public Task<Image?> TakeScreenshotAsync() => TakeScreenshotAsync(null);
 
     private void WriteLog(string level, string message, Exception? ex)
     {
